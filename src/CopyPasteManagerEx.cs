@@ -6,6 +6,7 @@ using Autodesk.AdvanceSteel.CADLink.Database;
 using Autodesk.AdvanceSteel.DocumentManagement;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Steel;
+using Document = Autodesk.Revit.DB.Document;
 using AcadHostServices = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices;
 using AcadMatrix3d = Autodesk.AutoCAD.Geometry.Matrix3d;
 using AcadPoint3d = Autodesk.AutoCAD.Geometry.Point3d;

@@ -9,6 +9,8 @@ using Autodesk.AdvanceSteel.DocumentManagement;
 using Autodesk.AdvanceSteel.Modelling;
 using Autodesk.AdvanceSteel.Profiles;
 using Autodesk.Revit.DB;
+using Connection = Autodesk.AdvanceSteel.Connection;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace Autodesk.SteelConnectionsDB
 {

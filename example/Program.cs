@@ -9,6 +9,7 @@ namespace Example
 		{
 			HostModel a = HostModel.Build();
 			HostModel.Print(a.Doc, "Document A:");
+			CopyPasteJob.Run(a);
 		}
 	}
 }

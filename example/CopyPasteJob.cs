@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AdvanceSteel.ConstructionTypes;
+using Autodesk.AdvanceSteel.DocumentManagement;
+using Autodesk.AdvanceSteel.Modelling;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Steel;
+using Autodesk.SteelConnectionsDB;
+using Document = Autodesk.Revit.DB.Document;
+
+namespace Example
+{
+	/// <summary>Copy and paste of steel elements, called the way the host calls it.</summary>
+	internal static class CopyPasteJob
+	{
+		/// <summary>The host's copy of elements and of the source's materials, then the paste steps.</summary>
+		public static Dictionary<ElementId, ElementId> CopyAndPaste(HostModel a, Document target, Guid cutId, params ElementId[] ids)
+		{
+			CopyPasteManagerEx.Instance.OnCopyElements(a.Doc, ids.ToHashSet(), cutId);
+			Dictionary<ElementId, ElementId> map = HostModel.CopyElements(a.Doc, target, ids.Concat(SteelElementProperties.GetAllRevitMaterialsIds(a.Doc)));
+			CopyPasteManagerEx.Instance.BeforePasteElements(target, cutId);
+			CopyPasteManagerEx.Instance.OnPasteElements(target, cutId, map);
+			return map;
+		}
+
+		/// <summary>Pastes the column alone into a document with a beam of its own and gives the joint that beam.</summary>
+		public static (Document d, Beam ownBeam, ElementId pastedColumn) PasteWithDummyParent(HostModel a, Guid cutId)
+		{
+			Document d = HostModel.NewDocument(true);
+			Beam ownBeam = HostModel.Add(d, new Beam { ProfileName = HostModel.Hea200.InternalName, Role = "Beam" });
+			HostModel.AddSteelElement(d, ownBeam);
+			ElementId pastedColumn = CopyAndPaste(a, d, cutId, a.ColumnElement.Id)[a.ColumnElement.Id];
+			CopyPasteManagerEx.Instance.OnReplaceDummyParents(d, pastedColumn, true, new Dictionary<Guid, Guid> { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() });
+			CopyPasteManagerEx.Instance.AfterReplaceDummyParents(d);
+			return (d, ownBeam, pastedColumn);
+		}
+
+		public static void Run(HostModel a)
+		{
+			Console.WriteLine("== Copy and paste ==");
+			Guid cut = Guid.NewGuid();
+			Document b = HostModel.NewDocument(false);
+			Dictionary<ElementId, ElementId> map = CopyAndPaste(a, b, cut, a.ColumnElement.Id, a.RafterElement.Id, a.Wall.Id);
+			HostModel.Print(b, "Document B after the paste:");
+			foreach (ElementId source in new[] { a.ColumnElement.Id, a.RafterElement.Id })
+			{
+				SteelElementProperties props = SteelElementProperties.GetSteelElementProperties(b.GetElement(map[source]));
+				Beam beam = SteelModelManager.Instance.GetASObject(b, props.UniqueID) as Beam;
+				Console.WriteLine($"  pasted element {map[source]}: UniqueID names {HostModel.Describe(b, props.UniqueID)}; material '{beam.Material}' is B's '{(b.GetElement(beam.Material) as Material)?.Name}' (element {b.GetElement(beam.Material)?.Id})");
+			}
+
+			Guid cut2 = Guid.NewGuid();
+			(Document d, Beam ownBeam, ElementId pastedColumn) = PasteWithDummyParent(a, cut2);
+			HostModel.Print(d, "Document D after pasting the column alone and replacing its dummy parent:");
+			Guid jointUid = SteelModelManager.Instance.GetAttachments(d).RevitLink.ExtUidDictionary.Uids.First(uid => SteelModelManager.Instance.GetASObject(d, uid) is AutoConstructionObject);
+			AutoConstructionObject joint = (AutoConstructionObject)SteelModelManager.Instance.GetASObject(d, jointUid);
+			Console.WriteLine("  joint inputs in D: " + string.Join(", ", joint.InputMembers.Select(uid => HostModel.Describe(d, uid))));
+			Console.WriteLine($"  D's own beam {ownBeam.GetUniqueId()}, pasted column element {pastedColumn} names {SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).UniqueID}");
+
+			Guid neverCopied = Guid.NewGuid();
+			Document e = HostModel.NewDocument(false);
+			CopyPasteManagerEx.Instance.BeforePasteElements(e, neverCopied);
+			CopyPasteManagerEx.Instance.OnPasteElements(e, neverCopied, new Dictionary<ElementId, ElementId>());
+			Console.WriteLine($"  a paste with a cut id never copied: fabrication data added {SteelModelManager.Instance.GetAttachments(e) is not null}");
+
+			int openBefore = DocumentManager.GetCurrentDocument().Databases.Count;
+			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut);
+			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut2);
+			Console.WriteLine($"  after the cuts are destroyed: HasCutting {CopyPasteManagerEx.Instance.HasCutting(cut)}/{CopyPasteManagerEx.Instance.HasCutting(cut2)}, engine databases open {openBefore} before, {DocumentManager.GetCurrentDocument().Databases.Count} after");
+		}
+	}
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AdvanceSteel.CADAccess;
+using Autodesk.AdvanceSteel.ConstructionTypes;
+using Autodesk.AdvanceSteel.Modelling;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Steel;
+using Autodesk.SteelConnectionsDB;
+using Example;
+using Xunit;
+using Document = Autodesk.Revit.DB.Document;
+
+public class CopyPasteTests
+{
+	static CopyPasteManagerEx Manager => CopyPasteManagerEx.Instance;
+
+	static List<FilerObject> EngineObjects(Document doc)
+	{
+		SteelAttDocument att = SteelModelManager.Instance.GetAttachments(doc);
+		return att.RevitLink.ExtUidDictionary.Uids.Select(uid => SteelModelManager.Instance.GetASObject(doc, uid)).ToList();
+	}
+
+	[Fact]
+	public void PastedSteelElementsNameTheirOwnCopiesAndTheJointTravelsWithACopiedBeam()
+	{
+		HostModel a = HostModel.Build();
+		Guid cut = Guid.NewGuid(), cut2 = Guid.NewGuid();
+		Document b = HostModel.NewDocument(false);
+		Dictionary<ElementId, ElementId> map = CopyPasteJob.CopyAndPaste(a, b, cut, a.ColumnElement.Id, a.RafterElement.Id, a.Wall.Id);
+
+		Assert.True(Manager.HasCutting(cut));
+		Assert.Equal(12, EngineObjects(b).Count);
+		foreach (ElementId source in new[] { a.ColumnElement.Id, a.RafterElement.Id })
+		{
+			Guid uid = SteelElementProperties.GetSteelElementProperties(b.GetElement(map[source])).UniqueID;
+			Beam beam = Assert.IsType<Beam>(SteelModelManager.Instance.GetASObject(b, uid));
+			Material material = Assert.IsType<Material>(b.GetElement(beam.Material));
+			Assert.Equal(map[a.Metal.Id], material.Id);
+		}
+
+		(Document d, Beam ownBeam, ElementId pastedColumn) = CopyPasteJob.PasteWithDummyParent(a, cut2);
+		List<FilerObject> inD = EngineObjects(d);
+		Assert.Equal(12, inD.Count);
+		Assert.Single(inD.OfType<Plate>());
+		Assert.Single(inD.OfType<ScrewBoltPattern>());
+		AutoConstructionObject joint = inD.OfType<AutoConstructionObject>().Single();
+		Guid pastedColumnUid = SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).UniqueID;
+		Assert.Equal(new[] { pastedColumnUid, ownBeam.GetUniqueId() }, joint.InputMembers);
+		Assert.Contains(ownBeam.GetUniqueId(), SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).ExternalUniqueIds);
+
+		Manager.OnCutWillBeDestroyed(cut);
+		Manager.OnCutWillBeDestroyed(cut2);
+		Assert.False(Manager.HasCutting(cut));
+		Assert.False(Manager.HasCutting(cut2));
+	}
+
+	[Fact]
+	public void APasteOfACutNeverCopiedPastesNothing()
+	{
+		HostModel a = HostModel.Build();
+		Guid cut = Guid.NewGuid();
+		Manager.OnCopyElements(a.Doc, new HashSet<ElementId> { a.Wall.Id }, cut);
+		Assert.False(Manager.HasCutting(cut));
+
+		Document b = HostModel.NewDocument(false);
+		Manager.BeforePasteElements(b, cut);
+		Manager.OnPasteElements(b, cut, HostModel.CopyElements(a.Doc, b, new[] { a.Wall.Id }));
+		Assert.Null(SteelModelManager.Instance.GetAttachments(b));
+	}
+
+	[Fact]
+	public void EveryPastedMaterialIsRegisteredUnderItsNewUniqueId()
+	{
+		HostModel a = HostModel.Build();
+		Guid cut = Guid.NewGuid();
+		Document b = HostModel.NewDocument(true);
+		Dictionary<ElementId, ElementId> map = CopyPasteJob.CopyAndPaste(a, b, cut, a.ColumnElement.Id);
+		Manager.OnCutWillBeDestroyed(cut);
+
+		foreach (Material source in new[] { a.Metal, a.Concrete })
+		{
+			Element pasted = b.GetElement(map[source.Id]);
+			Assert.Equal(pasted.UniqueId, SteelElementProperties.GetExternalMaterial(b, pasted.Id));
+		}
+		Assert.Equal(string.Empty, SteelElementProperties.GetExternalMaterial(a.Doc, a.Concrete.Id));
+	}
+
+	[Fact]
+	public void ARefusedDummyParentLeavesTheReferenceAsItWas()
+	{
+		HostModel a = HostModel.Build();
+		Guid cut = Guid.NewGuid();
+		Document d = HostModel.NewDocument(true);
+		Beam ownBeam = HostModel.Add(d, new Beam());
+		ElementId pastedColumn = CopyPasteJob.CopyAndPaste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
+		Manager.OnReplaceDummyParents(d, pastedColumn, false, new Dictionary<Guid, Guid> { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() });
+		Manager.AfterReplaceDummyParents(d);
+		Manager.OnCutWillBeDestroyed(cut);
+
+		AutoConstructionObject joint = EngineObjects(d).OfType<AutoConstructionObject>().Single();
+		Assert.Equal(a.Rafter.GetUniqueId(), joint.InputMembers[1]);
+		Assert.Contains(a.Rafter.GetUniqueId(), SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).ExternalUniqueIds);
+	}
+}

@@ -10,6 +10,7 @@ namespace Example
 			HostModel a = HostModel.Build();
 			HostModel.Print(a.Doc, "Document A:");
 			CopyPasteJob.Run(a);
+			MaterialJob.Run(a);
 		}
 	}
 }

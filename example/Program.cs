@@ -11,6 +11,7 @@ namespace Example
 			HostModel.Print(a.Doc, "Document A:");
 			CopyPasteJob.Run(a);
 			MaterialJob.Run(a);
+			BeamProfileJob.Run(a);
 		}
 	}
 }

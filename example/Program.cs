@@ -12,6 +12,7 @@ namespace Example
 			CopyPasteJob.Run(a);
 			MaterialJob.Run(a);
 			BeamProfileJob.Run(a);
+			IncrementJob.Run(a);
 		}
 	}
 }

@@ -13,6 +13,7 @@ namespace Example
 			MaterialJob.Run(a);
 			BeamProfileJob.Run(a);
 			IncrementJob.Run(a);
+			RegenJob.Run(a);
 		}
 	}
 }

@@ -14,6 +14,7 @@ namespace Example
 			BeamProfileJob.Run(a);
 			IncrementJob.Run(a);
 			RegenJob.Run(a);
+			SyncJob.Run(a);
 		}
 	}
 }

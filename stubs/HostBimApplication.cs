@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
 		public StructuralAsset GetStructuralAsset() => _asset;
 	}
 
-	public enum StructuralAssetClass { Basic, Generic, Metal, Concrete, Wood }
+	public enum StructuralAssetClass { Metal, Concrete, Wood }
 
 	public class StructuralAsset
 	{
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Steel
 {
-	public enum GeomObjectType { Beam, Plate }
+	public enum GeomObjectType { Beam }
 
 	/// <summary>
 	/// The steel data of a host element: the uid of its engine object and the uids of the engine

@@ -119,9 +119,8 @@ namespace Autodesk.AdvanceSteel.ExternalDb
 
 		public IEnumerable<Guid> Uids => _handles.Keys.ToList();
 
-		public bool IsDirty { get; private set; }
-
-		public void SetDirty() { IsDirty = true; }
+		// The stand-in's dictionary is never written to a file, so there is nothing to mark for saving.
+		public void SetDirty() { }
 	}
 }
 

@@ -61,15 +61,15 @@ namespace Example
 				StartPoint = new Point3d(0, 0, 3000), EndPoint = new Point3d(5000, 0, 3000),
 				PhysCSStart = new Matrix3d(new Point3d(0, 0, 3000), new Vector3d(1, 0, 0), new Vector3d(0, 0, 1), new Vector3d(0, -1, 0)),
 			});
-			RuleParameterSet parameters = Add(m.Doc, new RuleParameterSet { Values = { ["PlateThickness"] = 15 } });
-			ConstructionRule rule = Add(m.Doc, new ConstructionRule { Name = "End plate" });
+			RuleParameterSet parameters = Add(m.Doc, new RuleParameterSet());
+			ConstructionRule rule = Add(m.Doc, new ConstructionRule());
 			m.Joint = Add(m.Doc, new AutoConstructionObject
 			{
 				InputMembers = { m.Column.GetUniqueId(), m.Rafter.GetUniqueId() }, ParameterSetUid = parameters.GetUniqueId(), RuleUid = rule.GetUniqueId(),
 			});
 			m.EndPlate = Add(m.Doc, new Plate { DriverUid = m.Joint.GetUniqueId(), Material = m.Metal.UniqueId });
 			m.Bolts = Add(m.Doc, new ScrewBoltPattern { DriverUid = m.Joint.GetUniqueId(), ConnectedObjects = { m.EndPlate.GetUniqueId(), m.Column.GetUniqueId() } });
-			RuleParameterSet holeParameters = Add(m.Doc, new RuleParameterSet { Values = { ["HoleDiameter"] = 22 } });
+			RuleParameterSet holeParameters = Add(m.Doc, new RuleParameterSet());
 			m.BoltHoles = Add(m.Doc, new ConnectionConstructionObject { ParameterSetUid = holeParameters.GetUniqueId() });
 			m.BoltConnection = Add(m.Doc, new AsConnection { Means = { m.Bolts.GetUniqueId() }, DrivenConObjs = { m.BoltHoles.GetUniqueId() } });
 			m.PlateHole = Add(m.Doc, new ConnectionHoleFeature { DriverUid = m.BoltHoles.GetUniqueId(), OwnerUid = m.EndPlate.GetUniqueId() });

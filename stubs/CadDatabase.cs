@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 		internal FilerObject GetObject(Guid uid) => GetObject(_uidDictionary.GetHandle(uid));
 
-		/// <summary>A new database holding copies of the given objects, their uids kept.</summary>
+		/// <summary>A new database holding copies of the given objects, their uids kept. The stand-in keeps no geometry to move by the base point.</summary>
 		public Database Wblock(ObjectIdCollection ids, Point3d basePoint)
 		{
 			Database result = new();
@@ -57,7 +57,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		/// <summary>
 		/// Copies every object of <paramref name="from"/> in: a uid is kept where it is free here and
 		/// replaced where it is taken, references between the copies follow, and the open database
-		/// over this one is told the mapping.
+		/// over this one is told the mapping. The stand-in keeps no geometry to transform, and the
+		/// source database is left as it was.
 		/// </summary>
 		public void Insert(Matrix3d transform, Database from, bool preserveSourceDatabase)
 		{

@@ -62,15 +62,9 @@ namespace Autodesk.AdvanceSteel.ConstructionTypes
 		public override void Accept(Modelling.VisitorBase visitor) => visitor.visit_FeatureObject(this);
 	}
 
-	public class RuleParameterSet : FilerObject
-	{
-		public Dictionary<string, double> Values = new();
-	}
+	public class RuleParameterSet : FilerObject { }
 
-	public class ConstructionRule : FilerObject
-	{
-		public string Name = string.Empty;
-	}
+	public class ConstructionRule : FilerObject { }
 }
 
 namespace Autodesk.AdvanceSteel.Connection

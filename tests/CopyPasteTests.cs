@@ -56,7 +56,7 @@ public class CopyPasteTests
 	}
 
 	[Fact]
-	public void APasteOfACutNeverCopiedPastesNothing()
+	public void CopyingNoSteelElementMakesNoCuttingAndItsPastePastesNothing()
 	{
 		HostModel a = HostModel.Build();
 		Guid cut = Guid.NewGuid();

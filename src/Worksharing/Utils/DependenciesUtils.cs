@@ -8,7 +8,10 @@ using AsConnection = Autodesk.AdvanceSteel.Connection.Connection;
 
 namespace Autodesk.SteelConnectionsDB.Worksharing.Utils
 {
-	/// <summary>The relations between engine objects, found from the objects that refer to each one. All answer uids.</summary>
+	/// <summary>
+	/// The relations between engine objects, read from the objects that refer to each one, so the
+	/// document's attachments are not needed to find them. All answer uids.
+	/// </summary>
 	internal static class DependenciesUtils
 	{
 		/// <summary>The objects that name <paramref name="pco"/> as their driving object.</summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace Example
 {
 	/// <summary>Does the host's part: builds host document A with its steel model and runs each job on it.</summary>

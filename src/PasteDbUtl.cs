@@ -32,7 +32,7 @@ namespace Autodesk.SteelConnectionsDB
 			{
 				foreach ((ElementId elemId, Dictionary<Guid, Guid> guidMap) in _accepted)
 				{
-					foreach (Guid uid in att.RevitLink.ExtUidDictionary.Uids)
+					foreach (Guid uid in CopyPasteManagerEx.Instance.GetCurrentCopyPasteData().CopyPasteUidsMap.Values)
 						FilerObject.GetFilerObjectByHandle(att.RevitLink.GetExtHandle(uid))?.ReplaceReferences(guidMap);
 					SteelElementProperties.GetSteelElementProperties(doc.GetElement(elemId))?.UpdateExternalUniqueIdsAfterPaste(guidMap);
 				}

@@ -93,13 +93,22 @@ public class CopyPasteTests
 		Guid cut = Guid.NewGuid();
 		Document d = HostModel.NewDocument(true);
 		Beam ownBeam = HostModel.Add(d, new Beam());
+		HostModel.AddSteelElement(d, ownBeam);
+		Dictionary<Guid, Guid> rafterToOwnBeam = new() { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() };
 		ElementId pastedColumn = CopyPasteJob.CopyAndPaste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
-		Manager.OnReplaceDummyParents(d, pastedColumn, false, new Dictionary<Guid, Guid> { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() });
+		Manager.OnReplaceDummyParents(d, pastedColumn, false, rafterToOwnBeam);
+		Manager.AfterReplaceDummyParents(d);
+		Guid firstJoint = EngineObjects(d).OfType<AutoConstructionObject>().Single().GetUniqueId();
+
+		ElementId secondColumn = CopyPasteJob.CopyAndPaste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
+		Manager.OnReplaceDummyParents(d, secondColumn, true, rafterToOwnBeam);
 		Manager.AfterReplaceDummyParents(d);
 		Manager.OnCutWillBeDestroyed(cut);
 
-		AutoConstructionObject joint = EngineObjects(d).OfType<AutoConstructionObject>().Single();
-		Assert.Equal(a.Rafter.GetUniqueId(), joint.InputMembers[1]);
+		List<AutoConstructionObject> joints = EngineObjects(d).OfType<AutoConstructionObject>().ToList();
+		Assert.Equal(2, joints.Count);
+		Assert.Equal(a.Rafter.GetUniqueId(), joints.Single(j => j.GetUniqueId() == firstJoint).InputMembers[1]);
 		Assert.Contains(a.Rafter.GetUniqueId(), SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).ExternalUniqueIds);
+		Assert.Equal(ownBeam.GetUniqueId(), joints.Single(j => j.GetUniqueId() != firstJoint).InputMembers[1]);
 	}
 }

@@ -18,6 +18,12 @@ namespace Example
 		public static Dictionary<ElementId, ElementId> CopyAndPaste(HostModel a, Document target, Guid cutId, params ElementId[] ids)
 		{
 			CopyPasteManagerEx.Instance.OnCopyElements(a.Doc, ids.ToHashSet(), cutId);
+			return Paste(a, target, cutId, ids);
+		}
+
+		/// <summary>A paste of an earlier copy: the host's copy of the elements and of the source's materials, then the paste steps.</summary>
+		public static Dictionary<ElementId, ElementId> Paste(HostModel a, Document target, Guid cutId, params ElementId[] ids)
+		{
 			Dictionary<ElementId, ElementId> map = HostModel.CopyElements(a.Doc, target, ids.Concat(SteelElementProperties.GetAllRevitMaterialsIds(a.Doc)));
 			CopyPasteManagerEx.Instance.BeforePasteElements(target, cutId);
 			CopyPasteManagerEx.Instance.OnPasteElements(target, cutId, map);

@@ -22,6 +22,11 @@ public class BeamProfileTests
 		Assert.Equal((1, a.Metal.UniqueId), (data.RefAxis, data.Material));
 		Assert.Equal(new Point3d(0, 0, 3000), data.EndPoint);
 		Assert.Equal((0.0, 0.0), (data.StartCutBack, data.EndCutBack));
+
+		BeamData rafter = (BeamData)new ASBeamProfileData(a.Rafter).GetObjectData();
+		Assert.Equal(("I 400x200", "Welded I#@§@#I 400x200"), (rafter.SectionSize, rafter.FullSectionName));
+		Assert.Equal(new Point3d(0, 0, 3000), rafter.StartPoint);
+		Assert.Same(HostModel.WeldedI, rafter.ProfType);
 	}
 
 	[Fact]

@@ -38,6 +38,12 @@ public class CopyPasteTests
 			Material material = Assert.IsType<Material>(b.GetElement(beam.Material));
 			Assert.Equal(map[a.Metal.Id], material.Id);
 		}
+		Dictionary<ElementId, ElementId> map2 = CopyPasteJob.Paste(a, b, cut, a.ColumnElement.Id, a.RafterElement.Id);
+		SteelElementProperties secondColumn = SteelElementProperties.GetSteelElementProperties(b.GetElement(map2[a.ColumnElement.Id]));
+		AutoConstructionObject secondJoint = EngineObjects(b).OfType<AutoConstructionObject>().Single(j => j.GetUniqueId() != a.Joint.GetUniqueId());
+		Assert.NotEqual(a.Column.GetUniqueId(), secondColumn.UniqueID);
+		Assert.IsType<Beam>(SteelModelManager.Instance.GetASObject(b, secondColumn.UniqueID));
+		Assert.Equal(new[] { secondJoint.GetUniqueId(), secondJoint.InputMembers[1] }, secondColumn.ExternalUniqueIds);
 
 		(Document d, Beam ownBeam, ElementId pastedColumn) = CopyPasteJob.PasteWithDummyParent(a, cut2);
 		List<FilerObject> inD = EngineObjects(d);
@@ -49,10 +55,12 @@ public class CopyPasteTests
 		Assert.Equal(new[] { pastedColumnUid, ownBeam.GetUniqueId() }, joint.InputMembers);
 		Assert.Contains(ownBeam.GetUniqueId(), SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).ExternalUniqueIds);
 
+		CopyPasteDataEx cut2Data = Manager.GetCurrentCopyPasteData();
 		Manager.OnCutWillBeDestroyed(cut);
 		Manager.OnCutWillBeDestroyed(cut2);
 		Assert.False(Manager.HasCutting(cut));
 		Assert.False(Manager.HasCutting(cut2));
+		Assert.Null(cut2Data.CopyDb);
 	}
 
 	[Fact]

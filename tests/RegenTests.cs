@@ -72,4 +72,24 @@ public class RegenTests
 		}, RegenJob.Visit(a, welds, Reason.kNotify, new HashSet<Guid>()).queued);
 		Assert.Equal(new Dictionary<Guid, Reason> { [a.Joint.GetUniqueId()] = Reason.kNotify }, RegenJob.Visit(a, welds, Reason.kNotify).queued);
 	}
+
+	[Fact]
+	public void ChangedBoltsQueueTheirHolesAndAnErasedHoleErasesItsBolts()
+	{
+		HostModel a = HostModel.Build();
+
+		Assert.Equal(new Dictionary<Guid, Reason>
+		{
+			[a.EndPlate.GetUniqueId()] = Reason.kWeakFeatureChanged,
+			[a.Column.GetUniqueId()] = Reason.kWeakFeatureChanged,
+			[a.PlateHole.GetUniqueId()] = Reason.kHardChange,
+			[a.ColumnHole.GetUniqueId()] = Reason.kHardChange,
+			[a.Joint.GetUniqueId()] = Reason.kNotify,
+		}, RegenJob.Visit(a, a.Bolts, Reason.kHardChange).queued);
+		Assert.Equal(new Dictionary<Guid, Reason>
+		{
+			[a.EndPlate.GetUniqueId()] = Reason.kWeakFeatureChanged,
+			[a.Bolts.GetUniqueId()] = Reason.kErased,
+		}, RegenJob.Visit(a, a.PlateHole, Reason.kErased).queued);
+	}
 }

@@ -108,7 +108,7 @@ public class CopyPasteTests
 		Manager.AfterReplaceDummyParents(d);
 		Guid firstJoint = EngineObjects(d).OfType<AutoConstructionObject>().Single().GetUniqueId();
 
-		ElementId secondColumn = CopyPasteJob.CopyAndPaste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
+		ElementId secondColumn = CopyPasteJob.Paste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
 		Manager.OnReplaceDummyParents(d, secondColumn, true, rafterToOwnBeam);
 		Manager.AfterReplaceDummyParents(d);
 		Manager.OnCutWillBeDestroyed(cut);

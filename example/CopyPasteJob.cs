@@ -30,16 +30,30 @@ namespace Example
 			return map;
 		}
 
-		/// <summary>Pastes the column alone into a document with a beam of its own and gives the joint that beam.</summary>
-		public static (Document d, Beam ownBeam, ElementId pastedColumn) PasteWithDummyParent(HostModel a, Guid cutId)
+		/// <summary>Copies the column alone and pastes it into a document with a beam of its own; the host accepts or refuses giving the joint that beam.</summary>
+		public static (Document d, Beam ownBeam, ElementId pastedColumn) PasteWithDummyParent(HostModel a, Guid cutId, bool accepted = true)
 		{
 			Document d = HostModel.NewDocument(true);
 			Beam ownBeam = HostModel.Add(d, new Beam { ProfileName = HostModel.Hea200.InternalName, Role = "Beam" });
 			HostModel.AddSteelElement(d, ownBeam);
-			ElementId pastedColumn = CopyAndPaste(a, d, cutId, a.ColumnElement.Id)[a.ColumnElement.Id];
-			CopyPasteManagerEx.Instance.OnReplaceDummyParents(d, pastedColumn, true, new Dictionary<Guid, Guid> { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() });
+			CopyPasteManagerEx.Instance.OnCopyElements(a.Doc, new HashSet<ElementId> { a.ColumnElement.Id }, cutId);
+			return (d, ownBeam, PasteWithDummyParent(a, d, ownBeam, cutId, accepted));
+		}
+
+		/// <summary>Pastes the copied column into <paramref name="d"/>; the host accepts or refuses the rafter → own beam map for this paste's element.</summary>
+		public static ElementId PasteWithDummyParent(HostModel a, Document d, Beam ownBeam, Guid cutId, bool accepted)
+		{
+			ElementId pastedColumn = Paste(a, d, cutId, a.ColumnElement.Id)[a.ColumnElement.Id];
+			CopyPasteManagerEx.Instance.OnReplaceDummyParents(d, pastedColumn, accepted, new Dictionary<Guid, Guid> { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() });
 			CopyPasteManagerEx.Instance.AfterReplaceDummyParents(d);
-			return (d, ownBeam, pastedColumn);
+			return pastedColumn;
+		}
+
+		/// <summary>The inputs of the joint that a pasted column element names first among its external uids.</summary>
+		static string JointInputs(Document d, ElementId pastedColumn)
+		{
+			Guid jointUid = SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).ExternalUniqueIds[0];
+			return string.Join(", ", ((AutoConstructionObject)SteelModelManager.Instance.GetASObject(d, jointUid)).InputMembers.Select(uid => HostModel.Describe(d, uid)));
 		}
 
 		public static void Run(HostModel a)
@@ -64,6 +78,13 @@ namespace Example
 			Console.WriteLine("  joint inputs in D: " + string.Join(", ", joint.InputMembers.Select(uid => HostModel.Describe(d, uid))));
 			Console.WriteLine($"  D's own beam {ownBeam.GetUniqueId()}, pasted column element {pastedColumn} names {SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).UniqueID}");
 
+			Guid cut3 = Guid.NewGuid();
+			(Document f, Beam fBeam, ElementId refusedColumn) = PasteWithDummyParent(a, cut3, false);
+			ElementId acceptedColumn = PasteWithDummyParent(a, f, fBeam, cut3, true);
+			Console.WriteLine($"  the column pasted twice into F, the host refusing then accepting F's own beam {fBeam.GetUniqueId()}:");
+			Console.WriteLine($"    refused paste's joint inputs: {JointInputs(f, refusedColumn)}");
+			Console.WriteLine($"    accepted paste's joint inputs: {JointInputs(f, acceptedColumn)}");
+
 			Guid neverCopied = Guid.NewGuid();
 			Document e = HostModel.NewDocument(false);
 			CopyPasteManagerEx.Instance.BeforePasteElements(e, neverCopied);
@@ -73,7 +94,8 @@ namespace Example
 			int openBefore = DocumentManager.GetCurrentDocument().Databases.Count;
 			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut);
 			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut2);
-			Console.WriteLine($"  after the cuts are destroyed: HasCutting {CopyPasteManagerEx.Instance.HasCutting(cut)}/{CopyPasteManagerEx.Instance.HasCutting(cut2)}, engine databases open {openBefore} before, {DocumentManager.GetCurrentDocument().Databases.Count} after");
+			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut3);
+			Console.WriteLine($"  after the cuts are destroyed: HasCutting {CopyPasteManagerEx.Instance.HasCutting(cut)}/{CopyPasteManagerEx.Instance.HasCutting(cut2)}/{CopyPasteManagerEx.Instance.HasCutting(cut3)}, engine databases open {openBefore} before, {DocumentManager.GetCurrentDocument().Databases.Count} after");
 		}
 	}
 }

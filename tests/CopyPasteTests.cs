@@ -99,18 +99,10 @@ public class CopyPasteTests
 	{
 		HostModel a = HostModel.Build();
 		Guid cut = Guid.NewGuid();
-		Document d = HostModel.NewDocument(true);
-		Beam ownBeam = HostModel.Add(d, new Beam());
-		HostModel.AddSteelElement(d, ownBeam);
-		Dictionary<Guid, Guid> rafterToOwnBeam = new() { [a.Rafter.GetUniqueId()] = ownBeam.GetUniqueId() };
-		ElementId pastedColumn = CopyPasteJob.CopyAndPaste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
-		Manager.OnReplaceDummyParents(d, pastedColumn, false, rafterToOwnBeam);
-		Manager.AfterReplaceDummyParents(d);
+		(Document d, Beam ownBeam, ElementId pastedColumn) = CopyPasteJob.PasteWithDummyParent(a, cut, false);
 		Guid firstJoint = EngineObjects(d).OfType<AutoConstructionObject>().Single().GetUniqueId();
 
-		ElementId secondColumn = CopyPasteJob.Paste(a, d, cut, a.ColumnElement.Id)[a.ColumnElement.Id];
-		Manager.OnReplaceDummyParents(d, secondColumn, true, rafterToOwnBeam);
-		Manager.AfterReplaceDummyParents(d);
+		CopyPasteJob.PasteWithDummyParent(a, d, ownBeam, cut, true);
 		Manager.OnCutWillBeDestroyed(cut);
 
 		List<AutoConstructionObject> joints = EngineObjects(d).OfType<AutoConstructionObject>().ToList();

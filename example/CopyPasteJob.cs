@@ -73,9 +73,7 @@ namespace Example
 			Guid cut2 = Guid.NewGuid();
 			(Document d, Beam ownBeam, ElementId pastedColumn) = PasteWithDummyParent(a, cut2);
 			HostModel.Print(d, "Document D after pasting the column alone and replacing its dummy parent:");
-			Guid jointUid = SteelModelManager.Instance.GetAttachments(d).RevitLink.ExtUidDictionary.Uids.First(uid => SteelModelManager.Instance.GetASObject(d, uid) is AutoConstructionObject);
-			AutoConstructionObject joint = (AutoConstructionObject)SteelModelManager.Instance.GetASObject(d, jointUid);
-			Console.WriteLine("  joint inputs in D: " + string.Join(", ", joint.InputMembers.Select(uid => HostModel.Describe(d, uid))));
+			Console.WriteLine("  joint inputs in D: " + JointInputs(d, pastedColumn));
 			Console.WriteLine($"  D's own beam {ownBeam.GetUniqueId()}, pasted column element {pastedColumn} names {SteelElementProperties.GetSteelElementProperties(d.GetElement(pastedColumn)).UniqueID}");
 
 			Guid cut3 = Guid.NewGuid();

@@ -66,6 +66,7 @@ namespace Example
 
 			SteelModelChangesIncrement empty = new();
 			Console.WriteLine($"   an increment with no ids: bytes {(empty.GetBinaryData() is null ? "null" : "some")}, ApplyTo {empty.ApplyTo(SteelModelManager.Instance.GetAttachments(c))}");
+			Console.WriteLine($"   the column's change synced to a document without steel data: ApplyTo {Sync(changed, a.Doc, HostModel.NewDocument(false))}");
 		}
 	}
 }

@@ -846,6 +846,11 @@ namespace Autodesk.SteelConnectionsDB
                     }
                 }
             }
+            else
+            {
+                // Without the target's steel data nothing was applied.
+                success = false;
+            }
 
             return success;
         }

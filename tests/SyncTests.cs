@@ -26,6 +26,7 @@ public class SyncTests
 		SyncJob.SyncErasedPlate(a, c);
 		Assert.Null(SteelModelManager.Instance.GetASObject(c, a.EndPlate.GetUniqueId()));
 		Assert.Equal(uidsOfA.Length - 1, SteelModelManager.Instance.GetAttachments(c).RevitLink.ExtUidDictionary.Uids.Count());
+		Assert.False(SyncJob.Sync(new SteelModelChangesIncrement(new[] { a.Column.GetUniqueId() }), a.Doc, HostModel.NewDocument(false)));
 	}
 
 	[Fact]

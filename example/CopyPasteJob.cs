@@ -83,6 +83,16 @@ namespace Example
 			Console.WriteLine($"    refused paste's joint inputs: {JointInputs(f, refusedColumn)}");
 			Console.WriteLine($"    accepted paste's joint inputs: {JointInputs(f, acceptedColumn)}");
 
+			// A's concrete has no external name, so the engine keys it by its element id as text.
+			string metalKey = a.Column.Material;
+			a.Column.Material = a.Concrete.Id.ToString();
+			Guid cut4 = Guid.NewGuid();
+			Document g = HostModel.NewDocument(false);
+			Dictionary<ElementId, ElementId> gMap = CopyAndPaste(a, g, cut4, a.ColumnElement.Id);
+			a.Column.Material = metalKey;
+			Beam gColumn = SteelModelManager.Instance.GetASObject(g, SteelElementProperties.GetSteelElementProperties(g.GetElement(gMap[a.ColumnElement.Id])).UniqueID) as Beam;
+			Console.WriteLine($"  the column keyed by A's concrete id '{a.Concrete.Id}' pasted into G: material '{gColumn.Material}' is G's '{(g.GetElement(gColumn.Material) as Material)?.Name}'");
+
 			Guid neverCopied = Guid.NewGuid();
 			Document e = HostModel.NewDocument(false);
 			CopyPasteManagerEx.Instance.BeforePasteElements(e, neverCopied);
@@ -93,6 +103,7 @@ namespace Example
 			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut);
 			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut2);
 			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut3);
+			CopyPasteManagerEx.Instance.OnCutWillBeDestroyed(cut4);
 			Console.WriteLine($"  after the cuts are destroyed: HasCutting {CopyPasteManagerEx.Instance.HasCutting(cut)}/{CopyPasteManagerEx.Instance.HasCutting(cut2)}/{CopyPasteManagerEx.Instance.HasCutting(cut3)}, engine databases open {openBefore} before, {DocumentManager.GetCurrentDocument().Databases.Count} after");
 		}
 	}

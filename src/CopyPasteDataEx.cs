@@ -208,6 +208,9 @@ namespace Autodesk.SteelConnectionsDB
               SteelElementProperties.RegisterMaterial(targetDoc, keyValuePair.Value, element.UniqueId);
               string key = this._rvtOrigMatId2OrigUniqueId[keyValuePair.Key];
               materialUniqueIdMap.Add(key, element.UniqueId);
+              // A material with no external name is keyed by its element id as text, so that key
+              // is mapped too.
+              materialUniqueIdMap.Add(keyValuePair.Key.ToString(), element.UniqueId);
             }
           }
         }

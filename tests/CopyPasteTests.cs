@@ -78,13 +78,17 @@ public class CopyPasteTests
 	}
 
 	[Fact]
-	public void EveryPastedMaterialIsRegisteredUnderItsNewUniqueId()
+	public void EveryPastedMaterialIsRegisteredUnderItsNewUniqueIdAndAnIdTextMaterialKeyFollowsThePaste()
 	{
 		HostModel a = HostModel.Build();
 		Guid cut = Guid.NewGuid();
 		Document b = HostModel.NewDocument(true);
+		// A material with no external name is keyed by its element id as text.
+		a.Column.Material = a.Concrete.Id.ToString();
 		Dictionary<ElementId, ElementId> map = CopyPasteJob.CopyAndPaste(a, b, cut, a.ColumnElement.Id);
 		Manager.OnCutWillBeDestroyed(cut);
+		Guid pastedColumn = SteelElementProperties.GetSteelElementProperties(b.GetElement(map[a.ColumnElement.Id])).UniqueID;
+		Assert.Equal(b.GetElement(map[a.Concrete.Id]).UniqueId, ((Beam)SteelModelManager.Instance.GetASObject(b, pastedColumn)).Material);
 
 		foreach (Material source in new[] { a.Metal, a.Concrete })
 		{

@@ -194,9 +194,9 @@ namespace Autodesk.SteelConnectionsDB
       if (this._rvtOrigMatId2OrigUniqueId.Count > 0)
       {
         Dictionary<string, string> materialUniqueIdMap = new Dictionary<string, string>();
-        // Only materials recorded from the source and also registered as pasted are mapped, keyed
-        // by source unique id to pasted unique id. A duplicate source unique id would make Add
-        // throw.
+        // Only materials recorded from the source and also registered as pasted are mapped to the
+        // pasted unique id, keyed by source unique id and by source element id as text (the key of
+        // a material with no external name). A duplicate source unique id would make Add throw.
         foreach (KeyValuePair<ElementId, ElementId> keyValuePair in this._origRevitMatId2PastedRevitMatId)
         {
           if (this._rvtOrigMatId2OrigUniqueId.ContainsKey(keyValuePair.Key))
@@ -208,8 +208,6 @@ namespace Autodesk.SteelConnectionsDB
               SteelElementProperties.RegisterMaterial(targetDoc, keyValuePair.Value, element.UniqueId);
               string key = this._rvtOrigMatId2OrigUniqueId[keyValuePair.Key];
               materialUniqueIdMap.Add(key, element.UniqueId);
-              // A material with no external name is keyed by its element id as text, so that key
-              // is mapped too.
               materialUniqueIdMap.Add(keyValuePair.Key.ToString(), element.UniqueId);
             }
           }

@@ -9,10 +9,6 @@ using Autodesk.AdvanceSteel.Modelling.DBObjects;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Steel;
 
-#nullable disable
-
-
-
 namespace Autodesk.SteelConnectionsDB
 {
   /// <summary>
@@ -59,8 +55,8 @@ namespace Autodesk.SteelConnectionsDB
         return;
       // The source-side maps must be empty on init, so OnRemoveCutting has to run between two
       // copies.
-      SCAssert.Assert(this._rvtOrigId2OrigUid.Count<KeyValuePair<ElementId, Guid>>() == 0, "_rvtOrigId2OrigHandle map should be empty!", (Exception) null);
-      foreach (ElementId copiedElem in (IEnumerable<ElementId>) copiedElems)
+      SCAssert.Assert(this._rvtOrigId2OrigUid.Count == 0, "_rvtOrigId2OrigHandle map should be empty!");
+      foreach (ElementId copiedElem in copiedElems)
         this._rvtOrigId2OrigUid[copiedElem] = attachments.RevitLink.GetExtUniqueId(copiedElem);
     }
 
@@ -71,8 +67,8 @@ namespace Autodesk.SteelConnectionsDB
       SteelAttDocument attachments = SteelModelManager.Instance.GetAttachments(sourceDoc);
       if (attachments == null)
         return;
-      SCAssert.Assert(this._rvtOrigMatId2OrigUniqueId.Count<KeyValuePair<ElementId, string>>() == 0, "_rvtOrigMatId2OrigUniqueId map should be empty!", (Exception) null);
-      foreach (ElementId copiedElem in (IEnumerable<ElementId>) copiedElems)
+      SCAssert.Assert(this._rvtOrigMatId2OrigUniqueId.Count == 0, "_rvtOrigMatId2OrigUniqueId map should be empty!");
+      foreach (ElementId copiedElem in copiedElems)
       {
         Autodesk.Revit.DB.Element element = sourceDoc.GetElement(copiedElem);
         if (element != null)
@@ -84,12 +80,12 @@ namespace Autodesk.SteelConnectionsDB
     {
       // The uid mapping is copied into a new dictionary, so later changes to the event argument's
       // map do not reach it.
-      this._copy2TargetMap = new Dictionary<Guid, Guid>((IDictionary<Guid, Guid>) args.UidMapping);
+      this._copy2TargetMap = new Dictionary<Guid, Guid>(args.UidMapping);
     }
 
     public List<ElementId> GetPastedElemIds()
     {
-      return this._origRevitId2PastedRevitId.Values.ToList<ElementId>();
+      return this._origRevitId2PastedRevitId.Values.ToList();
     }
 
     internal void DeregisterDatabase()
@@ -101,15 +97,15 @@ namespace Autodesk.SteelConnectionsDB
       // fails.
       using (Autodesk.AdvanceSteel.DocumentManagement.Document currentDocument = DocumentManager.GetCurrentDocument())
       {
-        SCAssert.Assert(null != currentDocument, "Invalid document!", (Exception) null);
+        SCAssert.Assert(null != currentDocument, "Invalid document!");
         OpenDatabase previousDatabase = currentDocument.CurrentDatabase;
         bool onlyClipboard = false;
         try
         {
           Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase = this._copyDb;
           Autodesk.AdvanceSteel.CADLink.Database.Database clipboardDatabase = DocumentManager.GetCurrentDatabase();
-          SCAssert.Assert(clipboardDatabase != null, "Invalid clipboard!", (Exception) null);
-          OpenDatabase theDb = (OpenDatabase) null;
+          SCAssert.Assert(clipboardDatabase != null, "Invalid clipboard!");
+          OpenDatabase theDb = null;
           foreach (OpenDatabase openDatabase in currentDocument.Databases)
           {
             // The clipboard database is matched against the document's open databases by comparing
@@ -133,7 +129,7 @@ namespace Autodesk.SteelConnectionsDB
         finally
         {
           // The assert fires on an exception and also when no open database matched the clipboard.
-          SCAssert.Assert(onlyClipboard, "Cannot deregister temporary clipboard database !", (Exception) null);
+          SCAssert.Assert(onlyClipboard, "Cannot deregister temporary clipboard database !");
           currentDocument.CurrentDatabase = previousDatabase;
         }
       }
@@ -141,11 +137,11 @@ namespace Autodesk.SteelConnectionsDB
 
     public void OnRemoveCutting()
     {
-      if (this._copyDb != (Autodesk.AutoCAD.DatabaseServices.Database) null)
+      if (this._copyDb != null)
       {
         using (Autodesk.AdvanceSteel.DocumentManagement.Document currentDocument = DocumentManager.GetCurrentDocument())
         {
-          if (currentDocument != (Autodesk.AdvanceSteel.DocumentManagement.Document) null)
+          if (currentDocument != null)
           {
             OpenDatabase currentDatabase = currentDocument.CurrentDatabase;
             try
@@ -175,12 +171,12 @@ namespace Autodesk.SteelConnectionsDB
       // failed.
       this._rvtOrigId2OrigUid.Clear();
       this._rvtOrigMatId2OrigUniqueId.Clear();
-      if (this._copyDb != (Autodesk.AutoCAD.DatabaseServices.Database) null)
+      if (this._copyDb != null)
       {
         // The managed database is disposed only after the Advance Steel side has destroyed its
         // wrapper; the field is set to null so a repeated call does nothing.
         this._copyDb.Dispose();
-        this._copyDb = (Autodesk.AutoCAD.DatabaseServices.Database) null;
+        this._copyDb = null;
       }
     }
 
@@ -202,7 +198,7 @@ namespace Autodesk.SteelConnectionsDB
           if (this._rvtOrigMatId2OrigUniqueId.ContainsKey(keyValuePair.Key))
           {
             Autodesk.Revit.DB.Material element = targetDoc.GetElement(keyValuePair.Value) as Autodesk.Revit.DB.Material;
-            SCAssert.Assert(element != null, "Material lost during copy/paste!", (Exception) null);
+            SCAssert.Assert(element != null, "Material lost during copy/paste!");
             if (element != null)
             {
               SteelElementProperties.RegisterMaterial(targetDoc, keyValuePair.Value, element.UniqueId);
@@ -218,7 +214,7 @@ namespace Autodesk.SteelConnectionsDB
         {
           Guid asUid = keyValuePair.Value;
           AtomicElement asObject = SteelModelManager.Instance.GetASObject(targetDoc, asUid) as AtomicElement;
-          if ((FilerObject) asObject != (FilerObject) null)
+          if (asObject != null)
           {
             string material = asObject.Material;
             if (materialUniqueIdMap.ContainsKey(material))
@@ -264,14 +260,14 @@ namespace Autodesk.SteelConnectionsDB
                 // The pasted element takes the uid of its pasted steel object; its external uid
                 // references are then rewritten through the same copy-to-paste map.
                 steelElementProperties.UniqueID = asUid2;
-                steelElementProperties.UpdateExternalUniqueIdsAfterPaste((IDictionary<Guid, Guid>) this._copy2TargetMap);
+                steelElementProperties.UpdateExternalUniqueIdsAfterPaste(this._copy2TargetMap);
               }
             }
             else
-              SCAssert.Assert(element != null, "Cannot open the pasted Revit element !", (Exception) null);
+              SCAssert.Assert(element != null, "Cannot open the pasted Revit element !");
           }
           else
-            SCAssert.Assert(false, "Could not find a corresponding paste id for the input copy id !", (Exception) null);
+            SCAssert.Assert(false, "Could not find a corresponding paste id for the input copy id !");
         }
       }
     }
@@ -289,13 +285,13 @@ namespace Autodesk.SteelConnectionsDB
       }
       catch (Exception ex)
       {
-        SCAssert.Assert(false, "Replace Dummy Parent error: " + ex.Message, (Exception) null);
+        SCAssert.Assert(false, "Replace Dummy Parent error: " + ex.Message);
       }
     }
 
     public void ClosePasteDbUtil(Autodesk.Revit.DB.Document targetDoc)
     {
-      this.PasteUtil = (PasteDbUtl) null;
+      this.PasteUtil = null;
       this._origRevitId2PastedRevitId.Clear();
       this._origRevitMatId2PastedRevitMatId.Clear();
       this._copy2TargetMap.Clear();

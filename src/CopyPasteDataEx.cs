@@ -46,7 +46,7 @@ namespace Autodesk.SteelConnectionsDB
       this._origRevitMatId2PastedRevitMatId[originalId] = pastedId;
     }
 
-    public void InitOrigId2OrigHandle(
+    public void InitOrigId2OrigUid(
       Autodesk.Revit.DB.Document sourceDoc,
       IList<ElementId> copiedElems)
     {
@@ -55,7 +55,7 @@ namespace Autodesk.SteelConnectionsDB
         return;
       // The source-side maps must be empty on init, so OnRemoveCutting has to run between two
       // copies.
-      SCAssert.Assert(this._rvtOrigId2OrigUid.Count == 0, "_rvtOrigId2OrigHandle map should be empty!");
+      SCAssert.Assert(this._rvtOrigId2OrigUid.Count == 0, "_rvtOrigId2OrigUid map should be empty!");
       foreach (ElementId copiedElem in copiedElems)
         this._rvtOrigId2OrigUid[copiedElem] = attachments.RevitLink.GetExtUniqueId(copiedElem);
     }
@@ -76,7 +76,7 @@ namespace Autodesk.SteelConnectionsDB
       }
     }
 
-    public void InitCopyHandle2PasteHandle(IdMappingEventArgs args)
+    public void InitCopyUid2PasteUid(IdMappingEventArgs args)
     {
       // The uid mapping is copied into a new dictionary, so later changes to the event argument's
       // map do not reach it.
@@ -219,9 +219,9 @@ namespace Autodesk.SteelConnectionsDB
             string material = asObject.Material;
             if (materialUniqueIdMap.ContainsKey(material))
             {
-              string str = materialUniqueIdMap[material];
-              if (str != material)
-                asObject.Material = str;
+              string pastedMaterial = materialUniqueIdMap[material];
+              if (pastedMaterial != material)
+                asObject.Material = pastedMaterial;
             }
             else
             {
@@ -244,12 +244,12 @@ namespace Autodesk.SteelConnectionsDB
       // silently; only elements with a uid but no pasted uid raise the assert.
       foreach (KeyValuePair<ElementId, ElementId> keyValuePair in this._origRevitId2PastedRevitId)
       {
-        Guid asUid1;
-        this._rvtOrigId2OrigUid.TryGetValue(keyValuePair.Key, out asUid1);
-        if (Guid.Empty != asUid1)
+        Guid origUid;
+        this._rvtOrigId2OrigUid.TryGetValue(keyValuePair.Key, out origUid);
+        if (Guid.Empty != origUid)
         {
-          Guid asUid2;
-          if (this._copy2TargetMap.TryGetValue(asUid1, out asUid2))
+          Guid pastedUid;
+          if (this._copy2TargetMap.TryGetValue(origUid, out pastedUid))
           {
             Autodesk.Revit.DB.Element element = targetDoc.GetElement(keyValuePair.Value);
             if (element != null)
@@ -259,7 +259,7 @@ namespace Autodesk.SteelConnectionsDB
               {
                 // The pasted element takes the uid of its pasted steel object; its external uid
                 // references are then rewritten through the same copy-to-paste map.
-                steelElementProperties.UniqueID = asUid2;
+                steelElementProperties.UniqueID = pastedUid;
                 steelElementProperties.UpdateExternalUniqueIdsAfterPaste(this._copy2TargetMap);
               }
             }

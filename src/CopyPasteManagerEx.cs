@@ -243,8 +243,8 @@ namespace Autodesk.SteelConnectionsDB
 
 			using (new FabricationReadOnlyTransaction(sourceDoc!))
 			{
-				//Collect elem handles
-				cpData.InitOrigId2OrigHandle(sourceDoc, copiedElems);
+				//Collect elem uids
+				cpData.InitOrigId2OrigUid(sourceDoc, copiedElems);
 
 				//Collect materials unique ids
 				cpData.InitOrigMatId2OrigUniqueId(sourceDoc, rvtMaterials);
@@ -280,16 +280,16 @@ namespace Autodesk.SteelConnectionsDB
 			//Execute all tasks
 			SteelModelManager.Instance.ExecuteAllTasks(targetDoc, true);
 
-			SteelAttDocument sourceAttDoc = SteelModelManager.Instance.GetAttachments(targetDoc);
-			if (sourceAttDoc is null)
+			SteelAttDocument targetAttDoc = SteelModelManager.Instance.GetAttachments(targetDoc);
+			if (targetAttDoc is null)
 				return;
 
 			using (FabricationTransaction t = new(targetDoc, false, "Paste fabrication data", true, false))
 			{
-				OpenDatabase acadDb = sourceAttDoc.Db;
+				OpenDatabase acadDb = targetAttDoc.Db;
 
 				// The handler is attached only around the insert so that it records copy-to-paste
-				// handle pairs for this paste alone.
+				// uid pairs for this paste alone.
 				acadDb.ObjectsInserted += AcadEvent_PasteDb_Handler;
 				try
 				{
@@ -309,7 +309,7 @@ namespace Autodesk.SteelConnectionsDB
 			}
 
 			// Purging after commit removes model objects left unused by the paste.
-			sourceAttDoc.PurgeASModel();
+			targetAttDoc.PurgeASModel();
 		}
 
 		private SteelAttDocument TryToAddfabricationDataOnPaste(Document TargetDoc, Guid cutId)
@@ -423,7 +423,7 @@ namespace Autodesk.SteelConnectionsDB
 		internal static void AcadEvent_PasteDb_Handler(object sender, IdMappingEventArgs args)
 		{
 			//attach to the AS db objects mapped ids (some objects re-use the same id, some have different ids)
-			Instance.GetCurrentCopyPasteData().InitCopyHandle2PasteHandle(args);
+			Instance.GetCurrentCopyPasteData().InitCopyUid2PasteUid(args);
 		}
 		#endregion
 		public bool IsReplaceDummyParentsActive()

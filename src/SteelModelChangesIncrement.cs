@@ -436,49 +436,49 @@ namespace Autodesk.SteelConnectionsDB
                 // Blocks from a newer format are not expected; each older version is handled by
                 // the branches below.
                 SCAssert.Assert(savedVersion <= nsVersion, "Bad model increment version");
-                byte[] pid = new byte[16];
-                Array.Copy(buff, offset, pid, 0, 16);
+                byte[] uidBytes = new byte[16];
+                Array.Copy(buff, offset, uidBytes, 0, 16);
                 offset += 16;
 
-                _incrementId = new Guid(pid);
+                _incrementId = new Guid(uidBytes);
 
                 //First group
-                Int32 s1 = BitConverter.ToInt32(buff, offset);
+                Int32 erasedCount = BitConverter.ToInt32(buff, offset);
                 offset += 4;
-                for (int i = 0; i < s1; i++)
+                for (int i = 0; i < erasedCount; i++)
                 {
-                    Array.Copy(buff, offset, pid, 0, 16);
+                    Array.Copy(buff, offset, uidBytes, 0, 16);
                     offset += 16;
-                    _erasedItems.Add(new Guid(pid));
+                    _erasedItems.Add(new Guid(uidBytes));
                 }
 
                 //Second group
-                Int32 s2 = BitConverter.ToInt32(buff, offset);
+                Int32 changedCount = BitConverter.ToInt32(buff, offset);
                 offset += 4;
-                for (int i = 0; i < s2; i++)
+                for (int i = 0; i < changedCount; i++)
                 {
-                    Array.Copy(buff, offset, pid, 0, 16);
+                    Array.Copy(buff, offset, uidBytes, 0, 16);
                     offset += 16;
-                    _changedItems.Add(new Guid(pid));
+                    _changedItems.Add(new Guid(uidBytes));
                 }
 
                 //Third group
-                Int32 s3 = BitConverter.ToInt32(buff, offset);
+                Int32 newCount = BitConverter.ToInt32(buff, offset);
                 offset += 4;
-                for (int i = 0; i < s3; i++)
+                for (int i = 0; i < newCount; i++)
                 {
-                    Array.Copy(buff, offset, pid, 0, 16);
+                    Array.Copy(buff, offset, uidBytes, 0, 16);
                     offset += 16;
-                    _newItems.Add(new Guid(pid));
+                    _newItems.Add(new Guid(uidBytes));
                 }
 
-                Int32 s4 = BitConverter.ToInt32(buff, offset);
+                Int32 descriptorCount = BitConverter.ToInt32(buff, offset);
                 offset += 4;
 
                 MemoryStream ms = new MemoryStream(buff, false);
                 ms.Position = offset;
-                _objectsData = new Dictionary<Guid, FilerObjectSaveDescriptor>(s4);
-                for (int i = 0; i < s4; i++)
+                _objectsData = new Dictionary<Guid, FilerObjectSaveDescriptor>(descriptorCount);
+                for (int i = 0; i < descriptorCount; i++)
                 {
                     FilerObjectSaveDescriptor descriptor = new FilerObjectSaveDescriptor();
                     int readBytes;
@@ -497,11 +497,11 @@ namespace Autodesk.SteelConnectionsDB
                     // The profile block exists only from version 6. Older blocks end after the
                     // object descriptors and leave _profilesData empty. The count is read straight
                     // from buff, which is why offset must track every byte consumed through ms.
-                    Int32 s5 = BitConverter.ToInt32(buff, offset);
+                    Int32 profileCount = BitConverter.ToInt32(buff, offset);
                     offset += 4;
 
                     ms.Position = offset;
-                    for (int i = 0; i < s5; i++)
+                    for (int i = 0; i < profileCount; i++)
                     {
                         int readBytes;
                         ProfileType pt = ProfileType.LoadFrom(ms, out readBytes);

@@ -305,10 +305,10 @@ namespace Autodesk.SteelConnectionsDB.Worksharing
 
                 updating.UnionWith(Utils.DependenciesUtils.GetFeatures(obj, _att));
                 updating.UnionWith(Utils.DependenciesUtils.GetDrivenBolts(obj));
-                // The true argument gives a subset of driven joints. Only that subset is rebuilt
-                // as a hard change, per the existing comment.
-                IEnumerable<Guid> driven1 = Utils.DependenciesUtils.GetDrivenJoints(obj, true);
-                updating.UnionWith(driven1); // avoid recalculating connections that depend on brace notches / joints
+                // The true argument gives only the joints whose active input is obj. Only those
+                // are rebuilt as a hard change.
+                IEnumerable<Guid> activeJoints = Utils.DependenciesUtils.GetDrivenJoints(obj, true);
+                updating.UnionWith(activeJoints); // avoid recalculating connections that depend on brace notches / joints
                 foreach (Guid guid in updating)
                 {
                     AddNewlyChangedItem(guid, RegenInfo.eRegenReason.kHardChange);
@@ -316,22 +316,22 @@ namespace Autodesk.SteelConnectionsDB.Worksharing
                 AddDriverJointAsNotify(obj);
                 if (ShouldBuildSupport)
                 {
-                    IEnumerable<Guid> driven2 = Utils.DependenciesUtils.GetDrivenJoints(obj, false);
-                    HashSet<Guid> driven3 = new HashSet<Guid>();
+                    IEnumerable<Guid> allJoints = Utils.DependenciesUtils.GetDrivenJoints(obj, false);
+                    HashSet<Guid> passiveJoints = new HashSet<Guid>();
 
-                    driven3.UnionWith(driven2);
-                    // driven3 holds all driven joints minus those already queued as hard change.
+                    passiveJoints.UnionWith(allJoints);
+                    // passiveJoints holds all driven joints minus those already queued as hard change.
                     // For example, if all joints are {A,B,C} and the hard subset is {A}, support
                     // gets {B,C}. Without this, A would also carry kSupport.
-                    driven3.ExceptWith(driven1); // remove all the items which have active such that they are not rebuilt as passive - regression
+                    passiveJoints.ExceptWith(activeJoints); // remove all the items which have active such that they are not rebuilt as passive - regression
 
-                    foreach (Guid guid in driven3)
+                    foreach (Guid guid in passiveJoints)
                     {
                         AddSupportItem(guid);
                     }
 
-                    IEnumerable<Guid> driven4 = Utils.DependenciesUtils.GetDrivenWelds(obj);
-                    foreach (Guid guid in driven4)
+                    IEnumerable<Guid> welds = Utils.DependenciesUtils.GetDrivenWelds(obj);
+                    foreach (Guid guid in welds)
                     {
                         AddSupportItem(guid);
                     }
@@ -439,9 +439,9 @@ namespace Autodesk.SteelConnectionsDB.Worksharing
 
                 // Same split as AtomicElement: the true subset is rebuilt hard, and the rest of
                 // the joints go to support.
-                IEnumerable<Guid> driven1 = Utils.DependenciesUtils.GetDrivenJoints(obj, true);
+                IEnumerable<Guid> activeJoints = Utils.DependenciesUtils.GetDrivenJoints(obj, true);
 
-                updating.UnionWith(driven1); // avoid recalculating connections that depend on brace notches / joints
+                updating.UnionWith(activeJoints); // avoid recalculating connections that depend on brace notches / joints
 
                 foreach (Guid guid in updating)
                 {
@@ -450,12 +450,12 @@ namespace Autodesk.SteelConnectionsDB.Worksharing
                 AddDriverJointAsNotify(obj);
                 if (ShouldBuildSupport)
                 {
-                    IEnumerable<Guid> driven2 = Utils.DependenciesUtils.GetDrivenJoints(obj, false);
-                    HashSet<Guid> driven3 = new HashSet<Guid>();
+                    IEnumerable<Guid> allJoints = Utils.DependenciesUtils.GetDrivenJoints(obj, false);
+                    HashSet<Guid> passiveJoints = new HashSet<Guid>();
 
-                    driven3.UnionWith(driven2);
-                    driven3.ExceptWith(driven1); // remove all the items which have active such that they are not rebuilt as passive - regression
-                    foreach (Guid guid in driven3)
+                    passiveJoints.UnionWith(allJoints);
+                    passiveJoints.ExceptWith(activeJoints); // remove all the items which have active such that they are not rebuilt as passive - regression
+                    foreach (Guid guid in passiveJoints)
                     {
                         AddSupportItem(guid);
                     }
